@@ -75,12 +75,12 @@ namespace MireNex
         private static PinCategory Obj(string id, string section, string desc, bool on, PinIcon icon,
             bool depletable, params string[] names)
         {
-            // Kind is fixed to Object; the depletable flag and the names come straight from the
+            // Kind is fixed to Prefab; the depletable flag and the names come straight from the
             // caller.
             return new PinCategory
             {
                 Id = id, Section = section, Description = desc, DefaultEnabled = on, DefaultIcon = icon,
-                Kind = MatchKind.Object, Depletable = depletable, Names = names,
+                Kind = MatchKind.Prefab, Depletable = depletable, Names = names,
             };
         }
 
@@ -253,7 +253,7 @@ namespace MireNex
                 Description = "Portals, including ones you built (issue #17). Off by default.",
                 DefaultEnabled = false,
                 DefaultIcon = PinIcon.Rune,
-                Kind = MatchKind.Object,
+                Kind = MatchKind.Prefab,
                 Depletable = true,
                 IncludePlayerBuilt = true,
                 Names = new[] { "portal_wood", "portal_stone", "portal" },
