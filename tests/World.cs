@@ -64,10 +64,12 @@ public sealed class World : IDisposable
         return ZNetScene.instance.Spawn(prefab, new Vector3(x, y, z), creator);
     }
 
-    public void Place(string location, float x, float z)
+    public GameObject Place(string location, float x, float z)
     {
-        new GameObject(location + "(Clone)").AddComponent<Location>().transform.position = new Vector3(x, 30f, z);
+        GameObject go = new GameObject(location + "(Clone)");
+        go.AddComponent<Location>().transform.position = new Vector3(x, 30f, z);
         ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = location, m_name = location });
+        return go;
     }
 
     public void Wait(float seconds)
