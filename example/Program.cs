@@ -12,6 +12,9 @@ static class Program
 {
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+    // The game keeps the character's saved map pins; here one file in the run folder does, a line a pin: X Y Z TYPE NAME.
+    const string MapFile = "map_pins.txt";
+
     static void Main(string[] args)
     {
         Paths.ConfigPath = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine("BepInEx", "config"));
@@ -36,9 +39,13 @@ static class Program
                     new GameObject(w[1] + "(Clone)").AddComponent<Location>().transform.position = new Vector3(F(w[2]), F(w[3]), F(w[4]));
                     ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = w[1], m_name = w[1] });
                     break;
+                case "language": PlayerPrefs.SetString("language", w[1]); break;
             }
         }
         Player.m_localPlayer = player;
+        if (File.Exists(MapFile))
+            foreach (string[] p in File.ReadAllLines(MapFile).Select(l => l.Split(' ', 5, StringSplitOptions.RemoveEmptyEntries)).Where(p => p.Length == 5))
+                Minimap.instance.AddPin(new Vector3(F(p[0]), F(p[1]), F(p[2])), (Minimap.PinType)int.Parse(p[3]), p[4], true, false);
 
         var host = new GameObject("BepInEx_Manager");
         host.AddComponent<MireNexPlugin>();
@@ -68,7 +75,11 @@ static class Program
                     break;
                 case "leave": Player.m_localPlayer = null; host.SendMessage("Update"); break;
                 case "enter": Player.m_localPlayer = player; host.SendMessage("Update"); break;
-                case "quit": host.SendMessage("OnApplicationQuit"); host.SendMessage("OnDestroy"); return;
+                case "quit":
+                    host.SendMessage("OnApplicationQuit");
+                    host.SendMessage("OnDestroy");
+                    File.WriteAllLines(MapFile, PinStore.AllMapPins().Where(p => p.m_save).Select(p => FormattableString.Invariant($"{p.m_pos.x} {p.m_pos.y} {p.m_pos.z} {(int)p.m_type} {p.m_name}")));
+                    return;
                 default: terminal.TryRunCommand(line); break;
             }
         }

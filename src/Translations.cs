@@ -1,6 +1,8 @@
-/* Translations: the built-in pin labels for each supported language,
+/*
+ * Translations: the built-in pin labels for each supported language,
  * keyed by category Id (language code -> category Id -> map label).
- * Codes: en, ru, fr, de, es, pl, zh, pt. */
+ * Codes: en, ru, fr, de, es, pl, zh, pt.
+ */
 using System.Collections.Generic;
 
 namespace MireNex
