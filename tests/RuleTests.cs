@@ -140,7 +140,7 @@ public class RuleTests
         using (var w = new World())
         {
             w.Load();
-            Assert.Contains("Names within 0m (0):", w.Run("autopinner names abc"));
+            Assert.Contains("Names within 30m (0):", w.Run("autopinner names abc"));
             Assert.Contains("No deleted pins to bring back.", w.Run("autopinner undelete abc"));
             Assert.Contains("Restoring 0 deleted pins. They", w.Run("autopinner forget abc"));
             Assert.Contains("autopinner names [meters]", w.Run("autopinner bogus"));
