@@ -98,7 +98,7 @@ namespace MireNex
                     float meters = 30f;
                     // Invariant culture makes "12.5" parse the same whatever the system locale is; a
                     // value that does not parse keeps the default.
-                    if (args.Length > 2 && !float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out meters)) meters = 30f;
+                    if (args.Length > 2 && float.TryParse(args[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float given)) meters = given;
                     List<string> found = NameTools.Nearby(player.transform.position, meters);
                     term.AddString("Names within " + meters + "m (" + found.Count + "):");
                     // At most 40 lines go to the terminal; for example, 55 matches show 40 lines
@@ -128,7 +128,7 @@ namespace MireNex
                     break;
                 case "undelete":
                     int n = 1;
-                    if (args.Length > 2 && !int.TryParse(args[2], out n)) n = 1;
+                    if (args.Length > 2 && int.TryParse(args[2], out int count)) n = count;
                     int restored = p.Store.Undelete(n);
                     term.AddString(restored == 0
                         ? "No deleted pins to bring back."
