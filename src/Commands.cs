@@ -6,7 +6,6 @@
  * results back to the terminal it was called from. Subcommands that change dismissed or deleted
  * pins then call ScanNow. Any failure during registration is caught inside the postfix and logged.
  */
-using MireNex;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -7,7 +7,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using MireNex;
 using UnityEngine;
 
 namespace MireNex

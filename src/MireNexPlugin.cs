@@ -11,7 +11,6 @@ using System;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using MireNex;
 using UnityEngine;
 
 namespace MireNex

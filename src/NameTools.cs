@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using MireNex;
 using UnityEngine;
 
 namespace MireNex

@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using BepInEx.Logging;
-using MireNex;
 using UnityEngine;
 
 namespace MireNex

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
-using MireNex;
 using UnityEngine;
 
 namespace MireNex
