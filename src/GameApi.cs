@@ -34,13 +34,13 @@ namespace MireNex
                     .Where(m => m.Name == "AddPin" && m.ReturnType == typeof(Minimap.PinData))
                     .Where(m =>
                     {
-                        ParameterInfo[] x = m.GetParameters();
-                        return x.Length >= 5
-                               && x[0].ParameterType == typeof(Vector3)
-                               && x[1].ParameterType == typeof(Minimap.PinType)
-                               && x[2].ParameterType == typeof(string)
-                               && x[3].ParameterType == typeof(bool)
-                               && x[4].ParameterType == typeof(bool);
+                        ParameterInfo[] parameters = m.GetParameters();
+                        return parameters.Length >= 5
+                               && parameters[0].ParameterType == typeof(Vector3)
+                               && parameters[1].ParameterType == typeof(Minimap.PinType)
+                               && parameters[2].ParameterType == typeof(string)
+                               && parameters[3].ParameterType == typeof(bool)
+                               && parameters[4].ParameterType == typeof(bool);
                     })
                     .OrderBy(m => m.GetParameters().Length)
                     .FirstOrDefault();
