@@ -23,7 +23,7 @@ namespace MireNex
         /// This is a static field, so it is read with GetValue(null); it is null if the field does
         /// not exist, which Nearby checks.
         /// </summary>
-        private static readonly FieldInfo AllLocations = AccessTools.Field(typeof(Location), "s_allLocations");
+        private static readonly FieldInfo AllLocationsField = AccessTools.Field(typeof(Location), "s_allLocations");
 
         public static readonly string DumpFile =
             Path.Combine(Path.Combine(BepInEx.Paths.ConfigPath, "MireNex"), "AllGameNames.log");
@@ -129,8 +129,8 @@ namespace MireNex
                 }
             }
 
-            var locations = AllLocations != null
-                ? AllLocations.GetValue(null) as List<Location>
+            var locations = AllLocationsField != null
+                ? AllLocationsField.GetValue(null) as List<Location>
                 : null;
             if (locations != null)
             {

@@ -173,7 +173,7 @@ namespace MireNex
             }
 
             // Locations.
-            var locations = AllLocations != null ? AllLocations.GetValue(null) as List<Location> : null;
+            var locations = AllLocationsField != null ? AllLocationsField.GetValue(null) as List<Location> : null;
             // If the static location field is missing or is not a list, the location pass is
             // skipped.
             if (locations != null)
@@ -299,6 +299,6 @@ namespace MireNex
         /// Both fields are resolved once, when the class is first used.
         /// </summary>
         private static readonly FieldInfo InstancesField = AccessTools.Field(typeof(ZNetScene), "m_instances");
-        private static readonly FieldInfo AllLocations = AccessTools.Field(typeof(Location), "s_allLocations");
+        private static readonly FieldInfo AllLocationsField = AccessTools.Field(typeof(Location), "s_allLocations");
     }
 }
