@@ -526,8 +526,7 @@ namespace MireNex
                 Minimap.instance.RemovePin(r.Pin);
                 // The position comes from the old pin object rather than from the record, so the
                 // new pin lands exactly where the old one was.
-                var pin = GameApi.AddPin(r.Pin.m_pos, type, label, true, wasChecked);
-                r.Pin = pin;
+                r.Pin = GameApi.AddPin(r.Pin.m_pos, type, label, true, wasChecked);
                 changed++;
             }
             return changed;
